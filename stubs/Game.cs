@@ -34,7 +34,7 @@ public class GameStatus
 {
     public static GameStatus Instance;
 
-    /// <summary>Null while no game runs.</summary>
+    /// <summary>Whether the tavern takes customers; the host sets it to null while no game runs.</summary>
     public NetworkVariable<bool> isTavernOpen = new(false);
     private readonly NetworkVariable<string> tavernName;
 
