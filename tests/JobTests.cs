@@ -147,7 +147,7 @@ public class JobTests : HostTest
     {
         Load();
         SetOpen(true);
-        var c = Spawn();
+        Spawn();
         Frame(0.1f, KeyCode.F8, KeyCode.LeftShift);
         Assert.Equal("Ended manually", Saved.Single().EndReason);
         Assert.Equal(PlayerInventory.State.Idle, PlayerInventory.Instance.state);
@@ -167,7 +167,7 @@ public class JobTests : HostTest
     {
         Load();
         SetOpen(true);
-        var c = Spawn(CustomerState.SATING);
+        Spawn(CustomerState.SATING);
         Frame(64f);
         Raise(GameEvent.EVENT_FOOD_SERVED, 1);
         Raise(GameEvent.EVENT_ADD_INCOME, value: 25);
